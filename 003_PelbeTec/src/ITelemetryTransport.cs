@@ -1,0 +1,17 @@
+using System.IO.Pipes;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Json;
+
+namespace PelbeTec
+{
+    /// <summary>
+    /// Abstracts how usage events leave the process, so the sender can be swapped.
+    /// </summary>
+    internal interface ITelemetryTransport
+    {
+        /// <summary>
+        /// Returns false when the event was not sent.
+        /// </summary>
+        bool Send(TelemetryEvent value);
+    }
+}
