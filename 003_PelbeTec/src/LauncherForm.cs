@@ -42,7 +42,7 @@ namespace PelbeTec
             status.Text = "Версия " + Program.Version() + "  ·  Проверка файлов перед запуском";
             Controls.Add(status);
             Style(play, "Играть", 32, 340, 270, true);
-            play.Click += async (_, __) => await RunAction(delegate { Program.Play(); return "Игра запущена. Приятного матча!"; });
+            play.Click += async (_, __) => await RunAction(delegate { Program.PlayObserved(); return "Игра запущена. Приятного матча!"; });
             Style(update, "Проверить обновления", 316, 340, 240, false);
             // Updating refuses while the game from this folder runs, so files in use are not
             // replaced. Its message is shown through RunAction.

@@ -107,7 +107,8 @@ namespace PelbeTec
                     // already verified version.
                     try { UpdateTransport.Apply(new Uri(UpdateTransport.Channel), false); }
                     catch (Exception ex) { try { File.AppendAllText(Safety.Under(Root, "norneren-update.log"), DateTime.UtcNow.ToString("o") + " " + ex.Message + Environment.NewLine); } catch { } }
-                    PlayObserved();
+                    Application.EnableVisualStyles();
+                    Application.Run(new LauncherForm());
                 }
                 catch (Exception ex)
                 {
