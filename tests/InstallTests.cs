@@ -59,6 +59,7 @@ namespace PelbeTec.Tests
             Assert.False(File.Exists(Path.Combine(root, "Uninstall.exe")));
             Directory.Delete(root, true);
         }
+
         static MemoryStream Zip(params string[] names)
         {
             var stream = new MemoryStream();

@@ -92,7 +92,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void VerifyJsonWritesPassVersionAndBuild()
         {
-            string file = Path.Combine(InstallTests.NewFolder() + ".json");
+            string file = InstallTests.NewFolder() + ".json";
             Pinned(() => typeof(Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { new[] { "--verify-json", file } }));
             var result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
             Assert.Equal("PASS", result["status"]);

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PelbeTec.Tests
 {
-    /// <summary>Records what it is given; fails every send while Refuse is set.</summary>
+    /// <summary>Records what it is given; each send waits while Open is reset and fails while Refuse is set.</summary>
     internal sealed class RecordingTransport : ITelemetryTransport
     {
         internal readonly List<TelemetryEvent> Sent = new List<TelemetryEvent>();
@@ -19,17 +19,18 @@ namespace PelbeTec.Tests
 
     public class TelemetryTests
     {
-        internal static TelemetryStore Store(bool? decision)
+        /// <summary>A store in a new temp file, with statistics turned on.</summary>
+        static TelemetryStore Store()
         {
             var store = new TelemetryStore(InstallTests.NewFolder() + ".json");
-            if (decision.HasValue) Assert.True(store.Decision(decision.Value));
+            Assert.True(store.Decision(true));
             return store;
         }
 
         [Fact]
         public void ObserverSendsTheGameSessionWithTheStoredIds()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             TelemetryPreferences stored = store.Load();
             var transport = new RecordingTransport();
             int checks = 0;
@@ -42,6 +43,7 @@ namespace PelbeTec.Tests
             Assert.Single(transport.Sent.Skip(1).Select(e => e.Session).Distinct());
             Assert.True(store.Load().first_launch_sent);
         }
+
         static TelemetryEvent Event(TelemetryStore store, string kind, string session = null)
         {
             return new TelemetryEvent(kind, store.Load().norneren_id, Guid.NewGuid().ToString("D"), session ?? Guid.NewGuid().ToString("D"), "1.0.2", 124);
@@ -50,7 +52,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void TurningStatisticsOffAndOnKeepsTheIds()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             TelemetryPreferences before = store.Load();
             Assert.True(store.Decision(false));
             Assert.False(store.Allowed(before.norneren_id));
@@ -77,7 +79,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void FirstLaunchIsAcknowledgedOnlyForTheCurrentIdAndEvent()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             TelemetryPreferences value = store.Load();
             store.AcknowledgeFirst(Guid.NewGuid().ToString("D"), value.first_event_id);
             store.AcknowledgeFirst(value.norneren_id, Guid.NewGuid().ToString("D"));
@@ -89,7 +91,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void AFailingSendIsTriedThreeTimes()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             var transport = new RecordingTransport { Refuse = true };
             var delays = new List<int>();
             using (var reporter = new TelemetryReporter(store, transport, delays.Add))
@@ -104,7 +106,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void WithdrawnConsentStopsSendingAndQueueing()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             var transport = new RecordingTransport { Refuse = true };
             TelemetryEvent value = Event(store, "client_launch");
             using (var reporter = new TelemetryReporter(store, transport, delegate { store.Decision(false); }))
@@ -119,7 +121,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void TheQueueHoldsEightAndOneHeartbeatASession()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             var transport = new RecordingTransport();
             transport.Open.Reset();
             using (var reporter = new TelemetryReporter(store, transport, delegate { }))
@@ -141,7 +143,7 @@ namespace PelbeTec.Tests
         [Fact]
         public void FirstLaunchCarriesNoSessionId()
         {
-            TelemetryStore store = Store(true);
+            TelemetryStore store = Store();
             TelemetryPreferences value = store.Load();
             Assert.DoesNotContain("session_id", new TelemetryEvent("first_launch", value.norneren_id, value.first_event_id, null, "1.0.2", 124).Serialize());
             Assert.Contains("\"session_id\"", Event(store, "client_launch").Serialize());

@@ -96,6 +96,7 @@ namespace PelbeTec.Tests
             finally { listener.Close(); }
             lock (served) Assert.Equal(requests, served.Count);
         }
+
         [Theory]
         [InlineData("signature", "Подпись обновления неверна.")]
         [InlineData("owned", "Update file is not NORNEREN-owned")]
