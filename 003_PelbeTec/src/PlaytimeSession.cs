@@ -293,7 +293,7 @@ namespace PelbeTec {
             // from the site instead.
             if (action == "start") {
                 data.Add("key", p.Key);
-                data.Add("build", 124);
+                data.Add("build", Program.Build());
             } else if ((action == "pulse" || action == "stop") && Hex(sessionTicket) && Hex(sessionPulse)) {
                 data.Add("ticket", sessionTicket);
                 data.Add("pulse", sessionPulse);

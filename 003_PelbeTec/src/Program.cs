@@ -57,7 +57,7 @@ namespace PelbeTec
             {
                 if (process == null) return;
                 session.Observe(process, Root);
-                if (enabled) GameSessionObserver.Observe(process, telemetry, ClientVersion, ClientBuild);
+                if (enabled) GameSessionObserver.Observe(process, telemetry, Version(), Build());
                 // The method waits for the game to exit only when the playtime session needs the
                 // whole lifetime and the game is still running.
                 if (PlaytimeSession.NeedsLifetime(session.Enabled, process.HasExited)) process.WaitForExit();

@@ -65,26 +65,30 @@ namespace PelbeTec
             // resolve against the last path segment. Without it they would replace that segment.
             if (!origin.AbsolutePath.EndsWith("/")) throw new IOException("Invalid update directory");
             // Each attempt gets its own GUID-named directory, so a failed or partial download
-            // cannot mix with another attempt's files.
+            // cannot mix with another attempt's files. It is removed when the attempt ends.
             string transaction = Safety.Under(Program.Root, ".norneren/downloads/" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(transaction);
-            File.WriteAllBytes(Path.Combine(transaction, "manifest.json"), Fetch(new Uri(origin, "manifest.json"), 131072, local, budget));
-            File.WriteAllBytes(Path.Combine(transaction, "manifest.sig"), Fetch(new Uri(origin, "manifest.sig"), 2048, local, budget));
-            UpdateEngine engine = Program.Engine();
-            ReleaseManifest manifest = engine.ReadManifest(transaction);
-            // The manifest is parsed before this check, and its signature is fetched alongside it.
-            // No blobs are downloaded for an equal or older build.
-            if (manifest.build <= Program.Build()) return false;
-            foreach (ReleaseFile file in manifest.files)
+            try
             {
-                // The declared size doubles as the download limit. The exact-length and SHA-256
-                // checks then reject any short or altered blob.
-                byte[] blob = Fetch(new Uri(origin, file.blob), (int)file.size, local, budget);
-                if (blob.LongLength != file.size || Safety.Hash(blob) != file.sha256) throw new IOException("Update hash mismatch");
-                File.WriteAllBytes(Safety.Under(transaction, file.blob), blob);
+                File.WriteAllBytes(Path.Combine(transaction, "manifest.json"), Fetch(new Uri(origin, "manifest.json"), 131072, local, budget));
+                File.WriteAllBytes(Path.Combine(transaction, "manifest.sig"), Fetch(new Uri(origin, "manifest.sig"), 2048, local, budget));
+                UpdateEngine engine = Program.Engine();
+                ReleaseManifest manifest = engine.ReadManifest(transaction);
+                // The manifest is parsed before this check, and its signature is fetched alongside it.
+                // No blobs are downloaded for an equal or older build.
+                if (manifest.build <= Program.Build()) return false;
+                foreach (ReleaseFile file in manifest.files)
+                {
+                    // The declared size doubles as the download limit. The exact-length and SHA-256
+                    // checks then reject any short or altered blob.
+                    byte[] blob = Fetch(new Uri(origin, file.blob), (int)file.size, local, budget);
+                    if (blob.LongLength != file.size || Safety.Hash(blob) != file.sha256) throw new IOException("Update hash mismatch");
+                    File.WriteAllBytes(Safety.Under(transaction, file.blob), blob);
+                }
+                engine.ApplyLocal(transaction, Program.Build());
+                return true;
             }
-            engine.ApplyLocal(transaction, Program.Build());
-            return true;
+            finally { try { Directory.Delete(transaction, true); } catch { } }
         }
     }
 }
