@@ -21,7 +21,7 @@ namespace PelbeTec
         /// </summary>
         internal static UpdateEngine Engine()
         {
-            return new UpdateEngine(Root, BuildPolicy.Core, BuildPolicy.Owned, "<RSAKeyValue><Modulus>uQ9g9f5wOVKHPDwGu+acRyj7CPfnH6FRFgYEXyQx9kLj+xifa08qcjR2K2ecSAzb7WcqXQhrdnLq+prTiYia6WlsZHbMU4G6YV99uSiSNQrGkdZsc/GCexymWOPL0IgimBygNNHizhrVLRIbVkr2qSEl/gn2etZHyVJa41HnXpjzh7x8mFCoQfZ70l5V+yjFftmThmv++okuOZW/seXnoQtvOio0JJeDAP4v643tHMY6FTCYc0WCVXHBhNeI7gWCtkBqwABvCA33fOZjCQ6bJLiCUKHN2es3HZn0ZUFRm8KB7FMKc9yX2c9g4xgz1V4lpDw7qDgCB5wf5tIcspodGO48hWi8jsdsKX0NlJaqaDybY0Mp7WNTonHALwxt/qJ5o57B63HVw0Ub3hLhSI3yHywZej+QNQqUV2EFRNMVtg9L9SacCEWVHCh+HbJ4Kw5Ww3dMtH1e6f7G5R2clEY746ay2jNXjuRJVRJVBA+jAla0+fsf7mhuvdYhPj8ypLkl</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            return new UpdateEngine(Root, BuildPolicy.Core, BuildPolicy.Owned, BuildPolicy.PublicKey);
         }
         /// <summary>
         /// Once release.json exists its build number takes precedence; the compiled ClientBuild
