@@ -243,14 +243,14 @@ namespace PelbeTec {
         /// 2002::/16 (6to4), 2001:0000-01ff and 2001:db8::/32 excluded. IPv4 excludes private,
         /// loopback, link-local, shared, multicast and documentation ranges.
         /// </summary>
-        internal static bool PublicAddress(System.Net.IPAddress address) {
+        internal static bool PublicAddress(IPAddress address) {
             if (address == null) return false;
             byte[] value = address.GetAddressBytes();
             if (value.Length == 16) {
                 bool mapped = true;
                 for (int i = 0; i < 10; i++) if (value[i] != 0) mapped = false;
                 if (mapped && value[10] == 255 && value[11] == 255)
-                    return PublicAddress(new System.Net.IPAddress(new[] { value[12], value[13], value[14], value[15] }));
+                    return PublicAddress(new IPAddress(new[] { value[12], value[13], value[14], value[15] }));
                 if ((value[0] & 0xe0) != 0x20) return false;
                 if (value[0] == 0x20 && value[1] == 0x02) return false;
                 if (value[0] == 0x20 && value[1] == 0x01 && (value[2] < 2 || (value[2] == 13 && value[3] == 184))) return false;
@@ -278,11 +278,11 @@ namespace PelbeTec {
                 }, null, Timeout.Infinite, true);
                 throw new IOException("Reward DNS deadline exceeded");
             }
-            System.Net.IPAddress[] addresses;
+            IPAddress[] addresses;
             try { addresses = Dns.EndGetHostAddresses(lookup); }
             finally { lookup.AsyncWaitHandle.Close(); }
             if (addresses.Length == 0) throw new IOException("Reward host not found");
-            foreach (System.Net.IPAddress address in addresses) if (!PublicAddress(address)) throw new IOException("Reward host is not public");
+            foreach (IPAddress address in addresses) if (!PublicAddress(address)) throw new IOException("Reward host is not public");
         }
         internal static Dictionary<string, object> Request(Pairing p, string action, string sessionTicket = null,
                                                            string sessionPulse = null) {
@@ -341,12 +341,7 @@ namespace PelbeTec {
         }
         private static Dictionary<string, object> Post(Pairing config, object data) {
             CheckPublicHost(config.Endpoint);
-            int protocol = (int)SecurityProtocolType.Tls;
-            const int tls12 = 3072;
-            // Casting 3072 works on .NET 4.5 even where the Tls12 name is unknown; if that value
-            // is not Tls12, TLS 1.0 stays in use.
-            if ((SecurityProtocolType)tls12 == SecurityProtocolType.Tls12) protocol = tls12;
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)protocol;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(config.Endpoint);
             // Redirects and proxies are turned off, so the request only reaches the host that was
             // checked as public.
