@@ -36,7 +36,7 @@ namespace PelbeTec
   readonly TelemetryStore store;readonly ITelemetryTransport transport;readonly Action<int> retryDelay;readonly Thread worker;
   internal const int QueueLimit=8;
   volatile bool stopped;bool sending;
-  internal TelemetryReporter(TelemetryStore state,ITelemetryTransport sender):this(state,sender,new Action<int>(Thread.Sleep)){}
+  internal TelemetryReporter(TelemetryStore state,ITelemetryTransport sender):this(state,sender,Thread.Sleep){}
   internal TelemetryReporter(TelemetryStore state,ITelemetryTransport sender,Action<int> delay)
   {store=state;transport=sender;retryDelay=delay;worker=new Thread(Work){IsBackground=true,Name="NORNEREN statistics"};worker.Start();}
   internal bool Enqueue(TelemetryEvent value)
@@ -63,7 +63,7 @@ namespace PelbeTec
       if(!store.Allowed(value.Installation)){break;}
       bool sent=false;try{sent=transport.Send(value);}catch{}
       if(sent){if(value.Kind=="first_launch")store.AcknowledgeFirst(value.Installation,value.EventId);break;}
-      if(attempt<2&&!stopped)retryDelay.Invoke(attempt==0?250:1000);
+      if(attempt<2&&!stopped)retryDelay(attempt==0?250:1000);
      }
      lock(gate){sending=false;if(queue.Count==0)idle.Set();}
     }
@@ -82,7 +82,7 @@ namespace PelbeTec
   internal static void Run(TelemetryStore store,ITelemetryTransport transport,string version,int build,Func<bool> alive,Func<long> elapsed,Action<int> wait)
   {
    TelemetryPreferences prefs=store.Load();if(!prefs.enabled||!store.Allowed(prefs.norneren_id)||!alive())return;
-   wait.Invoke(ConfirmationMilliseconds);if(!alive()||!store.Allowed(prefs.norneren_id))return;
+   wait(ConfirmationMilliseconds);if(!alive()||!store.Allowed(prefs.norneren_id))return;
    string session=Guid.NewGuid().ToString("D");TelemetryReporter reporter=new TelemetryReporter(store,transport);
    try
    {
@@ -94,7 +94,7 @@ namespace PelbeTec
     {
      if(!store.Allowed(prefs.norneren_id)){stopped=true;break;}
      long now=elapsed();if(now-heartbeat>=HeartbeatMilliseconds){reporter.Enqueue(new TelemetryEvent("heartbeat",prefs.norneren_id,Guid.NewGuid().ToString("D"),session,version,build));heartbeat=now;}
-     wait.Invoke(ConfirmationMilliseconds);
+     wait(ConfirmationMilliseconds);
     }
     if(!stopped&&store.Allowed(prefs.norneren_id)){reporter.Enqueue(new TelemetryEvent("game_exit",prefs.norneren_id,Guid.NewGuid().ToString("D"),session,version,build));reporter.Flush(2500);}
    }
@@ -105,7 +105,7 @@ namespace PelbeTec
    try
    {
     Stopwatch timer=Stopwatch.StartNew();
-    Run(store,new HttpsTelemetryTransport(),version,build,delegate(){return !process.HasExited;},delegate(){return timer.ElapsedMilliseconds;},new Action<int>(Thread.Sleep));
+    Run(store,new HttpsTelemetryTransport(),version,build,delegate(){return !process.HasExited;},delegate(){return timer.ElapsedMilliseconds;},Thread.Sleep);
    }
    catch{}
   }

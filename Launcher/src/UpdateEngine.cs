@@ -52,7 +52,7 @@ namespace PelbeTec
    byte[] m=File.ReadAllBytes(Safety.Under(package,"manifest.json"));if(m.Length>131072)throw new IOException("Manifest too large");
    string sig=File.ReadAllText(Safety.Under(package,"manifest.sig"));if(sig.Length>2048)throw new IOException("Signature too large");
    using(RSACryptoServiceProvider rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;rsa.FromXmlString(key);if(!rsa.VerifyData(m,CryptoConfig.MapNameToOID("SHA256"),Convert.FromBase64String(sig)))throw new IOException("Подпись обновления неверна.");}
-   ReleaseManifest manifest=json.Deserialize<ReleaseManifest>(System.Text.Encoding.UTF8.GetString(m));
+   ReleaseManifest manifest=json.Deserialize<ReleaseManifest>(Encoding.UTF8.GetString(m));
    if(manifest==null||manifest.files==null||manifest.files.Length<1||manifest.files.Length>128||manifest.build<1||string.IsNullOrWhiteSpace(manifest.version))throw new IOException("Invalid release manifest");
    HashSet<string> seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);long total=0;
    foreach(var f in manifest.files){if(f==null||!allowed.Contains(f.path)||pins.ContainsKey(f.path)||!seen.Add(f.path))throw new IOException("Update file is not NORNEREN-owned");Safety.Under(root,f.path);Safety.Under(package,f.blob);if(!Regex.IsMatch(f.blob,"^[A-Za-z0-9_-]+\\.bin$")||!Regex.IsMatch(f.sha256??"","^[a-f0-9]{64}$")||f.size<0||f.size>16*1024*1024)throw new IOException("Invalid payload descriptor");total+=f.size;if(total>64L*1024*1024)throw new IOException("Update exceeds size limit");}
