@@ -1,7 +1,3 @@
-using System.IO.Pipes;
-using System.Net.Sockets;
-using System.Runtime.Serialization.Json;
-
 namespace PelbeTec
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
-using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 

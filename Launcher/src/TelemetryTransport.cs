@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace PelbeTec
 {
