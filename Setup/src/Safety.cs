@@ -23,18 +23,17 @@ namespace PelbeTec
             // character, or reserved device name, with or without an extension.
             foreach (var p in relative.Split('/'))
                 if (p == "." || p == ".." || p.Length == 0 || p.EndsWith(".") || p.EndsWith(" ") || p.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || Regex.IsMatch(p, "^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])($|\\.)", RegexOptions.IgnoreCase)) throw new IOException("Unsafe path");
-            var root0 = Path.GetFullPath(root);
-            var r = root0.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var r = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var f = Path.GetFullPath(Path.Combine(r, relative.Replace('/', Path.DirectorySeparatorChar)));
             // Comparing against the root plus a trailing separator stops a sibling such as "app2"
             // from passing as inside "app".
             if (!f.StartsWith(r, StringComparison.OrdinalIgnoreCase)) throw new IOException("Path escapes installation");
-            var current = Path.GetFullPath(root); string p2 = current;
+            var current = Path.GetFullPath(root); string ancestor = current;
             // Reject links anywhere in the root's ancestry, not only the install root.
-            while (!string.IsNullOrEmpty(p2)) {
-                if ((Directory.Exists(p2) || File.Exists(p2)) && (File.GetAttributes(p2) & FileAttributes.ReparsePoint) != 0)
+            while (!string.IsNullOrEmpty(ancestor)) {
+                if ((Directory.Exists(ancestor) || File.Exists(ancestor)) && (File.GetAttributes(ancestor) & FileAttributes.ReparsePoint) != 0)
                     throw new IOException("Reparse installation ancestor");
-                p2 = Path.GetDirectoryName(p2);
+                ancestor = Path.GetDirectoryName(ancestor);
             }
             if ((Directory.Exists(current) || File.Exists(current)) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new IOException("Reparse installation root");
             // Every existing segment under the root is checked for a reparse point, so a linked
