@@ -338,10 +338,10 @@ namespace PelbeTec {
             } catch { }
             return session;
         }
-        private static Dictionary<string, object> Post(Pairing config, object data) {
-            CheckPublicHost(config.Endpoint);
+        private static Dictionary<string, object> Post(Pairing pairing, object data) {
+            CheckPublicHost(pairing.Endpoint);
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(config.Endpoint);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(pairing.Endpoint);
             // Redirects and proxies are turned off, so the request only reaches the host that was
             // checked as public.
             request.Method = "POST"; request.AllowAutoRedirect = false; request.Proxy = null;
@@ -368,7 +368,7 @@ namespace PelbeTec {
                         Dictionary<string, object> value = new JavaScriptSerializer { MaxJsonLength = 2048, RecursionLimit = 4 }
                             .Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(output.ToArray()));
                         // Reject a stale response instead of reporting its ticket as active.
-                        if (!MatchesPairing(config, value)) throw new IOException("Reward response belongs to another pairing");
+                        if (!MatchesPairing(pairing, value)) throw new IOException("Reward response belongs to another pairing");
                         return value;
                     }
                 }
