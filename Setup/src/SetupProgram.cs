@@ -19,7 +19,7 @@ namespace PelbeTec {
   /// written to norneren/shortcut.txt.
   /// </summary>
   internal static void Shortcut(string target,string desktop){string link=Path.Combine(desktop,"NornerenCS.lnk");if(File.Exists(link)){string old=Safety.Under(target,".norneren/previous-shortcut.lnk");Directory.CreateDirectory(Path.GetDirectoryName(old));File.Copy(link,old,false);}
-   var t=Type.GetTypeFromProgID("WScript.Shell");dynamic sh=Activator.CreateInstance(t);dynamic s=sh.CreateShortcut(link);s.TargetPath=Path.Combine(target,"NORNEREN CS.exe");s.Arguments="";s.WorkingDirectory=target;s.IconLocation=Path.Combine(target,"norneren/assets/norneren.ico");s.Description="NornerenCS";s.Save();File.WriteAllText(Path.Combine(target,"norneren/shortcut.txt"),link);}
+   dynamic sh=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));dynamic s=sh.CreateShortcut(link);s.TargetPath=Path.Combine(target,"NORNEREN CS.exe");s.Arguments="";s.WorkingDirectory=target;s.IconLocation=Path.Combine(target,"norneren/assets/norneren.ico");s.Description="NornerenCS";s.Save();File.WriteAllText(Path.Combine(target,"norneren/shortcut.txt"),link);}
   /// <summary>
   /// "--install-test &lt;folder&gt;" installs with no window and no progress. Any other argument
   /// count fails. Failures set exit code 1 and go to stderr when arguments were given, otherwise to
